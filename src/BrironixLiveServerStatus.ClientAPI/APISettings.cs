@@ -1,0 +1,7 @@
+namespace Brironix.ERPAnalyser.Core
+{
+    public static class APISettings
+    {
+        public static bool UseStaging { get; set; }
+    }
+}
