@@ -104,6 +104,26 @@ namespace Brironix.CloudFactory.ClientAPI
 
         public void DownloadSpeedtest()
         {
+            using (var client = new HttpClient())
+            {
+                client.BaseAddress = baseAddress;
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", auth.Access_Token);
+                client.Timeout = TimeSpan.FromMinutes(10);
+
+                Stopwatch timer = new Stopwatch();
+                timer.Start();
+                HttpResponseMessage response = client.GetAsync(string.Format("{0}/speedtest", api)).Result;
+                byte[] responseContent = response.Content.ReadAsByteArrayAsync().Result;
+                timer.Stop();
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    throw new Exception(String.Format("Error occured downloading the speed test: {0}", response));
+                }
+
+                // Convert bytes per millisecond to megabits per second
+                DownloadSpeedMbps = (int)((long)responseContent.Length * 8 * 1000 / 1024 / 1024 / Math.Max(timer.ElapsedMilliseconds, 1));
+            }
         }
 
         /// <param name="newReport">Report to save, as returned from CreateReport</param>
