@@ -21,7 +21,7 @@ namespace Brironix.CloudFactory.ClientAPI
         private string resource;
         private string api = "api/analyserreports";
         public CloudFactoryAuth auth;
-        private int uploadedBytes;
+        private long uploadedBytes;
         private int uploadDurationSeconds;
 
         public AnalysisReportClient(string endpoint, int siteid, string username, string password)
@@ -40,7 +40,7 @@ namespace Brironix.CloudFactory.ClientAPI
                 if (uploadDurationSeconds > 0)
                 {
                     // Convert bytes to megabits per second
-                    return (uploadedBytes * 8 / 1024 / 1024) / uploadDurationSeconds;
+                    return (int)((uploadedBytes * 8 / 1024 / 1024) / uploadDurationSeconds);
                 }
                 return 0;
             }
@@ -96,6 +96,10 @@ namespace Brironix.CloudFactory.ClientAPI
                 {
                     report = JsonConvert.DeserializeObject<AnalyserReportV10Document>(responseContent);
                     report.CreatedBy = username;
+                }
+                else
+                {
+                    throw new Exception(String.Format("Error occured creating the report: {0}  {1}", response, responseContent));
                 }
             }
 

@@ -13,7 +13,7 @@ namespace Brironix.CloudFactory.ClientAPI
     {
         public static CloudFactoryIdToken Parse(string serializedToken)
         {
-            var base64 = PadBase64(serializedToken.Split('.')[1]);
+            var base64 = PadBase64(serializedToken.Split('.')[1].Replace('-', '+').Replace('_', '/'));
 
             var deserialized = JsonConvert.DeserializeObject<CloudFactoryIdToken>(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
             deserialized.Initialize();

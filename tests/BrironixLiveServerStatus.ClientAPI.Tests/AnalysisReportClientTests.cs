@@ -1,6 +1,8 @@
 using System;
+using System.Buffers.Text;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using ReportsApi;
 using Xunit;
 
@@ -53,6 +55,16 @@ namespace Brironix.CloudFactory.ClientAPI.Tests
         }
 
         [Fact]
+        public void IdTokenInUrlSafeBase64Parses()
+        {
+            var claims = """{"admin":false,"emailAddress":"chloé@example.com","roles":"[\"Viewer\"]","sites":"[\"7\"]"}""";
+
+            var token = CloudFactoryIdToken.Parse($"e30.{Base64Url.EncodeToString(Encoding.UTF8.GetBytes(claims))}.");
+
+            Assert.Equal("chloé@example.com", token.EmailAddress);
+        }
+
+        [Fact]
         public void CreateReportReturnsTheStoredReport()
         {
             var report = LoggedIn().CreateReport();
@@ -60,6 +72,16 @@ namespace Brironix.CloudFactory.ClientAPI.Tests
             Assert.Equal("Leeds Works", report.SiteName);
             Assert.Equal("ada", report.CreatedBy);
             Assert.Equal(7, (int)Program.Reports[report.Id]["siteId"]);
+        }
+
+        [Fact]
+        public void CreateReportWithARefusedTokenThrows()
+        {
+            var client = LoggedIn();
+            client.auth.Access_Token = "expired";
+
+            var error = Assert.Throws<Exception>(() => client.CreateReport());
+            Assert.Contains("401", error.Message);
         }
 
         [Fact]
