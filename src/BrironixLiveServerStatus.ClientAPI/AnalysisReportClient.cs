@@ -269,7 +269,7 @@ namespace Brironix.CloudFactory.ClientAPI
                 new JsonSerializerSettings
                 {
                     ContractResolver = new AnalyserReportContractResolver()
-                }); ;
+                });
         }
 
     }
