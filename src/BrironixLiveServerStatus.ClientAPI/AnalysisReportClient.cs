@@ -57,9 +57,9 @@ namespace Brironix.CloudFactory.ClientAPI
 
                 FormUrlEncodedContent form = new FormUrlEncodedContent(new Dictionary<string, string> {
                     { "grant_type", "password" },
-                    { "username", string.Format("{0}", username)},
-                    { "password", string.Format("{0}", password) },
-                    { "resource", string.Format("{0}", resource)},
+                    { "username", username },
+                    { "password", password },
+                    { "resource", resource },
                     { "scope", "offline_access openid"},
                 });
 
