@@ -46,11 +46,11 @@ namespace Brironix.CloudFactory.ClientAPI
 
         private void Initialize()
         {
-            this.Roles = Newtonsoft.Json.JsonConvert.DeserializeObject<IList<string>>(this.RoleJson ?? "[]")
+            this.Roles = JsonConvert.DeserializeObject<IList<string>>(this.RoleJson ?? "[]")
                 .OrderBy(role => role)
                 .ToList();
 
-            this.SiteIDs = Newtonsoft.Json.JsonConvert.DeserializeObject<IList<string>>(this.SiteJson ?? "[]")
+            this.SiteIDs = JsonConvert.DeserializeObject<IList<string>>(this.SiteJson ?? "[]")
                 .OrderBy(siteID => siteID)
                 .ToList();
         }
