@@ -2,7 +2,7 @@ using System;
 
 namespace Brironix.CloudFactory.ClientAPI.Example
 {
-    // Runs every job of the library, as the ERP analyser does: Example USER PASSWORD SITEID FILE
+    // Calls the library as the ERP analyser does: Example USER PASSWORD SITEID FILE
     public class Program
     {
         public static void Main(string[] args)

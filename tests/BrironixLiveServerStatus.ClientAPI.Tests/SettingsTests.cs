@@ -1,5 +1,4 @@
 using System;
-using Brironix.CloudFactory.ClientAPI;
 using Brironix.CloudFactory.Shared.ProxyClient;
 using Brironix.ERPAnalyser.Core;
 using Xunit;
